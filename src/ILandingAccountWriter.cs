@@ -1,0 +1,1 @@
+namespace TelriRex.Integration.AspNetCore;
