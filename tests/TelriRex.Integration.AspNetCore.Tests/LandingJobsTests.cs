@@ -20,7 +20,7 @@ public class LandingJobsTests
     };
 
     [Fact]
-    public async Task Registration_shares_one_registration_and_registers_each_part()
+    public void Registration_shares_one_registration_and_registers_each_part()
     {
         var services = new ServiceCollection();
         var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
@@ -36,19 +36,18 @@ public class LandingJobsTests
         Assert.True(registration.HasUserStore);
         Assert.NotNull(registration.SignIn);
 
-        await using var provider = services.BuildServiceProvider();
-        using var scope = provider.CreateScope();
-        Assert.IsType<LandingRemovingUserStoreAdapter>(scope.ServiceProvider.GetRequiredService<ILandingDirectory>());
+        Assert.IsType<LandingRemovingUserStoreAdapter>(DirectoryOf(services));
 
         var plain = new ServiceCollection();
         plain.AddTelriRex(settings).WithUserStore<TestStore>(users => users.AllowAnyPortalAdministrator());
-        Assert.IsType<LandingUserStoreAdapter>(plain.BuildServiceProvider().CreateScope().ServiceProvider
-            .GetRequiredService<ILandingDirectory>());
+        Assert.IsType<LandingUserStoreAdapter>(DirectoryOf(plain));
 
         var direct = new ServiceCollection();
         direct.AddTelriRex(settings).WithProvisioning<BareDirectory>();
-        Assert.IsType<BareDirectory>(direct.BuildServiceProvider().CreateScope().ServiceProvider
-            .GetRequiredService<ILandingDirectory>());
+        Assert.IsType<BareDirectory>(DirectoryOf(direct));
+
+        static ILandingDirectory DirectoryOf(IServiceCollection services) =>
+            services.BuildServiceProvider().CreateScope().ServiceProvider.GetRequiredService<ILandingDirectory>();
     }
 
     public static TheoryData<string> SignInForms => ["class", "delegate", "service"];
