@@ -21,6 +21,10 @@ internal sealed class LandingSignInCodes
 
     private readonly IDistributedCache _cache;
 
+    // The cache cannot read and remove in one step, so redemptions in this process take their
+    // turn: a second redemption of the same code reads only after the first has removed it.
+    private readonly SemaphoreSlim _taking = new(1, 1);
+
     private const string KeyPrefix = "telrirex:sign-in:";
 
     public LandingSignInCodes(IDistributedCache cache)
@@ -50,16 +54,24 @@ internal sealed class LandingSignInCodes
     public async Task<RedeemedIdentity?> TakeAsync(string code, CancellationToken cancellationToken = default)
     {
         var key = Key(code);
-        var stored = await _cache.GetStringAsync(key, cancellationToken);
-        if (stored is null)
+        await _taking.WaitAsync(cancellationToken);
+        try
         {
-            return null;
-        }
+            var stored = await _cache.GetStringAsync(key, cancellationToken);
+            if (stored is null)
+            {
+                return null;
+            }
 
-        // The entry is removed before it is deserialized, so a stored value that cannot be parsed
-        // is still used up.
-        await _cache.RemoveAsync(key, cancellationToken);
-        return JsonSerializer.Deserialize<RedeemedIdentity>(stored, _json);
+            // The entry is removed before it is deserialized, so a stored value that cannot be parsed
+            // is still used up.
+            await _cache.RemoveAsync(key, cancellationToken);
+            return JsonSerializer.Deserialize<RedeemedIdentity>(stored, _json);
+        }
+        finally
+        {
+            _taking.Release();
+        }
     }
 
     // Hashed, so the cache key leaks nothing if the cache contents are ever exposed.

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
+using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
@@ -215,7 +216,8 @@ public class LandingJobsTests
     [Fact]
     public async Task Redeem_answers_the_sign_in_response_once_per_code()
     {
-        await using var portal = await Portal.StartAsync(landing => landing.WithSignIn<EmailSignIn, string>(), _signInSettings);
+        await using var portal = await Portal.StartAsync(landing => landing.WithSignIn<EmailSignIn, string>(), _signInSettings,
+            services => services.AddSingleton<IDistributedCache, SlowReadCache>());
         var codes = portal.App.Services.GetRequiredService<LandingSignInCodes>();
         var code = await codes.IssueAsync(new("app-client", Guid.NewGuid(), "u-admin", "admin@app.test", "Ada", "Admin"));
 
@@ -224,6 +226,12 @@ public class LandingJobsTests
 
         var again = await portal.Client.PostAsJsonAsync("/api/landing/sso", new RedeemLaunchCodeRequest(code));
         Assert.Equal("Sso.Rejected", await Portal.ProblemAsync(again, 401));
+
+        var shared = await codes.IssueAsync(new("app-client", Guid.NewGuid(), "u-admin", "admin@app.test", "Ada", "Admin"));
+        var both = await Task.WhenAll(
+            portal.Client.PostAsJsonAsync("/api/landing/sso", new RedeemLaunchCodeRequest(shared)),
+            portal.Client.PostAsJsonAsync("/api/landing/sso", new RedeemLaunchCodeRequest(shared)));
+        Assert.Equal([HttpStatusCode.OK, HttpStatusCode.Unauthorized], both.Select(response => response.StatusCode).Order());
 
         var missing = await portal.Client.PostAsJsonAsync("/api/landing/sso", new RedeemLaunchCodeRequest(null));
         Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);

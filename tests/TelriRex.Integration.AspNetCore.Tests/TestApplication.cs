@@ -3,8 +3,11 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Caching.Distributed;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using TelriRex.Integration.Contracts;
 
 namespace TelriRex.Integration.AspNetCore.Tests;
@@ -85,6 +88,17 @@ public sealed class EmailSignIn : ILandingSignIn<string>
         identity.Email.EndsWith("@app.test")
             ? Task.FromResult($"ticket:{identity.AppUserId}")
             : throw new LandingSignInException("No account here yet.");
+}
+
+/// <summary>An in-memory distributed cache whose reads take a moment, so that two redemptions overlap.</summary>
+public sealed class SlowReadCache(IOptions<MemoryDistributedCacheOptions> options) : MemoryDistributedCache(options), IDistributedCache
+{
+    async Task<byte[]?> IDistributedCache.GetAsync(string key, CancellationToken token)
+    {
+        var value = Get(key);
+        await Task.Delay(100, token);
+        return value;
+    }
 }
 
 /// <summary>An application host over the library, in memory, with a client that speaks as the portal.</summary>
