@@ -219,7 +219,8 @@ public class LandingJobsTests
         await using var portal = await Portal.StartAsync(landing => landing.WithSignIn<EmailSignIn, string>(), _signInSettings,
             services => services.AddSingleton<IDistributedCache, SlowReadCache>());
         var codes = portal.App.Services.GetRequiredService<LandingSignInCodes>();
-        var code = await codes.IssueAsync(new("app-client", Guid.NewGuid(), "u-admin", "admin@app.test", "Ada", "Admin"));
+        var admin = new RedeemedIdentity("app-client", Guid.NewGuid(), "u-admin", "admin@app.test", "Ada", "Admin");
+        var code = await codes.IssueAsync(admin);
 
         var first = await portal.Client.PostAsJsonAsync("/api/landing/sso", new RedeemLaunchCodeRequest(code));
         Assert.Equal("ticket:u-admin", await first.Content.ReadFromJsonAsync<string>());
@@ -227,7 +228,7 @@ public class LandingJobsTests
         var again = await portal.Client.PostAsJsonAsync("/api/landing/sso", new RedeemLaunchCodeRequest(code));
         Assert.Equal("Sso.Rejected", await Portal.ProblemAsync(again, 401));
 
-        var shared = await codes.IssueAsync(new("app-client", Guid.NewGuid(), "u-admin", "admin@app.test", "Ada", "Admin"));
+        var shared = await codes.IssueAsync(admin);
         var both = await Task.WhenAll(
             portal.Client.PostAsJsonAsync("/api/landing/sso", new RedeemLaunchCodeRequest(shared)),
             portal.Client.PostAsJsonAsync("/api/landing/sso", new RedeemLaunchCodeRequest(shared)));
