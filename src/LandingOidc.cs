@@ -113,12 +113,12 @@ internal static class LandingOidc
     internal static RedeemedIdentity? IdentityOf(ClaimsPrincipal? principal, string clientId)
     {
         var subject = principal?.FindFirst(SubjectClaim)?.Value;
-        var redeemed = principal?.FindFirst("tl_app_user_id")?.Value;
+        var appUserId = principal?.FindFirst("tl_app_user_id")?.Value;
         var email = principal?.FindFirst(EmailClaim)?.Value;
         // All three claims must be present. The subject must also parse as a Guid, and a missing
         // name is allowed and becomes empty.
-        if (!Guid.TryParse(subject, out var ile)
-            || String.IsNullOrWhiteSpace(redeemed)
+        if (!Guid.TryParse(subject, out var portalUserId)
+            || String.IsNullOrWhiteSpace(appUserId)
             || String.IsNullOrWhiteSpace(email))
         {
             return null;
@@ -126,8 +126,8 @@ internal static class LandingOidc
 
         return new RedeemedIdentity(
             clientId,
-            ile,
-            redeemed,
+            portalUserId,
+            appUserId,
             email,
             principal?.FindFirst(GivenNameClaim)?.Value ?? String.Empty,
             principal?.FindFirst(FamilyNameClaim)?.Value ?? String.Empty);
