@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+
 namespace TelriRex.Integration.AspNetCore;
 
 // ---------------------------------------------------------------------------
@@ -41,6 +43,6 @@ public static class LandingIds
 
         var ids = new List<Guid>();
         ids.AddRange(roleIds.Select(Role));
-        return new FrozenList<Guid>(ids);
+        return new ReadOnlyCollection<Guid>(ids);
     }
 }
