@@ -41,8 +41,6 @@ public static class LandingIds
     {
         ArgumentNullException.ThrowIfNull(roleIds);
 
-        var ids = new List<Guid>();
-        ids.AddRange(roleIds.Select(Role));
-        return new ReadOnlyCollection<Guid>(ids);
+        return new ReadOnlyCollection<Guid>(roleIds.Select(Role).ToList());
     }
 }

@@ -56,7 +56,7 @@ public static class LandingIntegrationExtensions
 
         // The registration keeps its own bound copy of the options; an empty
         // section yields the defaults.
-        var options = configuration.GetSection(LandingIntegrationOptions.SectionName).Get<LandingIntegrationOptions>()
+        var options = section.Get<LandingIntegrationOptions>()
             ?? new LandingIntegrationOptions();
 
         var registration = new LandingIntegrationRegistration(options);

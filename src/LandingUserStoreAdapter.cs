@@ -41,12 +41,9 @@ internal class LandingUserStoreAdapter : ILandingProvisioning, ILandingDirectory
         var fields = _options.SuggestedFields.Count == 0
             ? Array.Empty<AppField>() : await _store.FieldsAsync(cancellationToken);
 
-        var accounts = new List<ExternalAccount>();
-        accounts.AddRange(users.Select(Account));
-
         // Suggestions are computed even when accounts were found, so the caller gets both in one
         // answer.
-        return new AccountLookup(accounts, Suggestions(fields, email.Trim()));
+        return new AccountLookup(users.Select(Account).ToList(), Suggestions(fields, email.Trim()));
     }
 
     public async Task<ExternalAccount> CreateAsync(CreateAccountRequest request, CancellationToken cancellationToken = default)
@@ -124,9 +121,7 @@ internal class LandingUserStoreAdapter : ILandingProvisioning, ILandingDirectory
         var candidates = await _store.FindByEmailAsync(wanted, cancellationToken);
 
         // A store is free to match loosely ("contains"); the account answers about one exact address.
-        var exact = new List<LandingUser>();
-        exact.AddRange(candidates.Where(user => string.Equals(user.Email?.Trim(), wanted, StringComparison.OrdinalIgnoreCase)));
-        return exact;
+        return candidates.Where(user => string.Equals(user.Email?.Trim(), wanted, StringComparison.OrdinalIgnoreCase)).ToList();
     }
 
     /// Turns the role identifiers into the store's own roles, refusing the ones it does not have and -- when it holds one
