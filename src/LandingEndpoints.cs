@@ -234,7 +234,7 @@ public static class LandingEndpoints
     /// </summary>
     private static string PackageVersion() =>
         typeof(LandingEndpoints).Assembly
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion
             .Split('+')[0]
         ?? "unknown";

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using TelriRex.Integration.Contracts;
 
 namespace TelriRex.Integration.AspNetCore;
@@ -119,17 +120,17 @@ internal static class LandingFieldRules
     {
         try
         {
-            return System.Text.RegularExpressions.Regex.IsMatch(
+            return Regex.IsMatch(
                 value,
                 pattern,
-                System.Text.RegularExpressions.RegexOptions.CultureInvariant,
+                RegexOptions.CultureInvariant,
                 _patternTimeout);
         }
-        catch (System.ArgumentException)
+        catch (ArgumentException)
         {
             return true;
         }
-        catch (System.Text.RegularExpressions.RegexMatchTimeoutException)
+        catch (RegexMatchTimeoutException)
         {
             return false;
         }

@@ -51,7 +51,7 @@ public static class LandingLogin
 
         // Lowercased with the invariant culture, so the result does not depend
         // on the culture of the machine it runs on.
-        var suggestion = kept.ToString().ToLower(System.Globalization.CultureInfo.InvariantCulture);
+        var suggestion = kept.ToString().ToLower(CultureInfo.InvariantCulture);
         if (suggestion.Length < minLength)
         {
             // Padding is added only once and is not checked against the filter. For example,
