@@ -54,7 +54,7 @@ internal sealed class LandingSignInEndpoint<TResponse> : ILandingSignInEndpoint
             var properties = new AuthenticationProperties { RedirectUri = registration.Options.CallbackUrl };
             // The challenge names the "TelriRex" scheme explicitly and returns to the configured
             // callback URL afterwards.
-            return Results.Challenge(properties, ["TelriRex"]);
+            return Results.Challenge(properties, [LandingOidc.Scheme]);
         }
 
         // An error redirect is only attempted when CallbackUrl parses as an absolute URI.
