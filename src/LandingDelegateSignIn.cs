@@ -6,8 +6,8 @@ using TelriRex.Integration.Contracts;
 namespace TelriRex.Integration.AspNetCore;
 
 /// <summary>
-/// Adapts a delegate to ILandingSignIn, handing it the root services given at construction rather
-/// than a per-request scope.
+/// Adapts a delegate to ILandingSignIn, handing it the services given at construction: those of the
+/// scope it is resolved in, which for a redemption is the request's own scope.
 /// </summary>
 internal sealed class LandingDelegateSignIn<TResponse>(
     IServiceProvider services,
